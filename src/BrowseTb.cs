@@ -1,0 +1,40 @@
+namespace MercatorCarpass
+{
+    /// <summary>
+    /// Runs the completion step and then the sending step. The second query runs after the first
+    /// dialog has closed, so rows completed in the first step can already show up in the second.
+    /// </summary>
+    public class BrowseTb
+    {
+        public void show(short type)
+        {
+            FormGrilleEdit frmEdit;
+
+            frmEdit = new FormGrilleEdit(type, "VERIF");
+            string ret;
+            // A null or empty table means there is nothing to show or the load failed; no dialog
+            // opens and ret is not shown.
+            if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
+            {
+                frmEdit.ShowDialog();
+                ret = frmEdit.ret;
+                frmEdit.Dispose();
+                if (ret != "")
+                {
+                    MercatorApi.Api.Stop(ret);
+                }
+            }
+            frmEdit = new FormGrilleEdit(type, "MAJ");
+            if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
+            {
+                frmEdit.ShowDialog();
+                string ret2 = frmEdit.ret;
+                frmEdit.Dispose();
+                if (ret2 != "")
+                {
+                    MercatorApi.Api.Stop(ret2);
+                }
+            }
+        }
+    }
+}
