@@ -92,7 +92,6 @@ namespace MercatorCarpass
             // buttonOk
             // 
             this.buttonOk.AccessibleRole = System.Windows.Forms.AccessibleRole.PushButton;
-            this.buttonOk.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.buttonOk.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.buttonOk.Image = global::MercatorCarpass.Properties.Resources.saveclose32;
             this.buttonOk.Location = new System.Drawing.Point(158, 5);
