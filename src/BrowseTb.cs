@@ -10,29 +10,34 @@ namespace MercatorCarpass
         {
             FormGrilleEdit frmEdit;
 
-            frmEdit = new FormGrilleEdit(type, "VERIF");
             string ret;
             // A null or empty table means there is nothing to show or the load failed; no dialog
-            // opens and ret is not shown.
-            if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
+            // opens and ret is not shown. The form is disposed either way, which closes its
+            // connection.
+            using (frmEdit = new FormGrilleEdit(type, "VERIF"))
             {
-                frmEdit.ShowDialog();
-                ret = frmEdit.ret;
-                frmEdit.Dispose();
-                if (ret != "")
+                if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
                 {
-                    MercatorApi.Api.Stop(ret);
+                    frmEdit.ShowDialog();
+                    ret = frmEdit.ret;
+                    frmEdit.Dispose();
+                    if (ret != "")
+                    {
+                        MercatorApi.Api.Stop(ret);
+                    }
                 }
             }
-            frmEdit = new FormGrilleEdit(type, "MAJ");
-            if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
+            using (frmEdit = new FormGrilleEdit(type, "MAJ"))
             {
-                frmEdit.ShowDialog();
-                string ret2 = frmEdit.ret;
-                frmEdit.Dispose();
-                if (ret2 != "")
+                if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
                 {
-                    MercatorApi.Api.Stop(ret2);
+                    frmEdit.ShowDialog();
+                    string ret2 = frmEdit.ret;
+                    frmEdit.Dispose();
+                    if (ret2 != "")
+                    {
+                        MercatorApi.Api.Stop(ret2);
+                    }
                 }
             }
         }

@@ -32,6 +32,11 @@ namespace MercatorCarpass
             {
                 components.Dispose();
             }
+            // A form that is never shown never reaches FormClosing, so its connection closes here.
+            if (disposing && oConn.Connection != null)
+            {
+                oConn.Connection.Close();
+            }
             base.Dispose(disposing);
         }
 

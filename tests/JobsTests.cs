@@ -120,6 +120,9 @@ namespace MercatorCarpass.Tests
             }
             Assert.Contains("devises", Assert.Single(messages));
             Assert.Equal("Erreur lors du chargement des données!", form.ret);
+            form.Dispose();
+            var connection = (MercatorUi.Outils.MercatorSqlConnection)typeof(FormGrilleEdit).GetField("oConn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Assert.Equal(ConnectionState.Closed, connection.Connection.State);
 
             form = new FormGrilleEdit(0, "VERIF");
             bool stillOpen = false;
