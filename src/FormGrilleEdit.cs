@@ -92,7 +92,7 @@ namespace MercatorCarpass
             this.buttonCancel.Text = "Annuler";
             this.buttonCancel.TextE = "Cancel";
             this.buttonCancel.TextN = "Annuleren";
-            this.buttonCancel.Click += new System.EventHandler(this.button1_Click);
+            this.buttonCancel.Click += new System.EventHandler(this.buttonCancel_Click);
             // 
             // buttonOk
             // 
@@ -107,7 +107,7 @@ namespace MercatorCarpass
             this.buttonOk.Text = "Enregistrer";
             this.buttonOk.TextE = "Save";
             this.buttonOk.TextN = "Bewaren";
-            this.buttonOk.Click += new System.EventHandler(this.button2_Click);
+            this.buttonOk.Click += new System.EventHandler(this.buttonOk_Click);
             // 
             // dataGridView1
             // 
@@ -178,7 +178,7 @@ namespace MercatorCarpass
             }
             // Picks invoices (Type = 1) not yet past status '7' that miss a type, a 17-character
             // chassis or a km value. The chassis is cast to Char(20) so the grid column can take
-            // up to 20 characters; button2_Click trims entries longer than 17.
+            // up to 20 characters; buttonOk_Click trims entries longer than 17.
             if (action == "VERIF") {
                 reqsql =
                     "SELECT Pieds_V.Journal, Pieds_V.Piece, Pieds_V.Date, Cli.C_Id AS Cli, Cli.C_Nom AS Nom, " +
@@ -338,7 +338,7 @@ namespace MercatorCarpass
             this.CenterToScreen();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonCancel_Click(object sender, EventArgs e)
         {
             Close();
         }
@@ -347,7 +347,7 @@ namespace MercatorCarpass
         /// Writes every row back row by row, with no transaction. A failure stops the loop and
         /// keeps the form open, so the rows before it stay written.
         /// </summary>
-        private void button2_Click(object sender, EventArgs e)
+        private void buttonOk_Click(object sender, EventArgs e)
         {
             string reqsql;
             string s;
