@@ -6,7 +6,7 @@ namespace MercatorCarpass
     /// </summary>
     public class BrowseTb
     {
-        public void show(short type)
+        public void show(short montant_min)
         {
             FormGrilleEdit frmEdit;
 
@@ -14,7 +14,7 @@ namespace MercatorCarpass
             // A null or empty table means there is nothing to show or the load failed; no dialog
             // opens and ret is not shown. The form is disposed either way, which closes its
             // connection.
-            using (frmEdit = new FormGrilleEdit(type, "VERIF"))
+            using (frmEdit = new FormGrilleEdit(montant_min, "VERIF"))
             {
                 if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
                 {
@@ -27,7 +27,7 @@ namespace MercatorCarpass
                     }
                 }
             }
-            using (frmEdit = new FormGrilleEdit(type, "MAJ"))
+            using (frmEdit = new FormGrilleEdit(montant_min, "MAJ"))
             {
                 if (frmEdit.dtable != null && frmEdit.dtable.Rows.Count > 0)
                 {

@@ -54,7 +54,7 @@ namespace MercatorCarpass
         /// Minimum invoice total for "MAJ"; it is concatenated into the SQL as a number, so only a
         /// short can reach the query text.
         /// </summary>
-        private short montant_max;
+        private short montant_min;
         private string reqsql;
 
         private void InitializeComponent()
@@ -150,12 +150,12 @@ namespace MercatorCarpass
         /// anything. On a connection or load failure it sets ret and returns early, and dtable may
         /// then be null or empty.
         /// </summary>
-        public FormGrilleEdit(short le_montmax, string le_action)
+        public FormGrilleEdit(short le_montmin, string le_action)
         {
             InitializeComponent();
             ret = "";
             action = le_action;
-            montant_max = le_montmax;
+            montant_min = le_montmin;
             this.Text = "Mercator CarPass";
             // Only these two action values change the title and pick a query.
             if (action == "VERIF")
@@ -192,7 +192,7 @@ namespace MercatorCarpass
                     " ORDER BY Pieds_V.Journal, Pieds_V.Piece";
             }
             // Picks only complete invoices: a 3-character type, a 17-character chassis, a km value
-            // and a total at or above montant_max. DISTINCT and the constant X column start every
+            // and a total at or above montant_min. DISTINCT and the constant X column start every
             // row ticked for sending.
             if (action == "MAJ") {
                 reqsql =
@@ -206,7 +206,7 @@ namespace MercatorCarpass
                     "  WHERE Pieds_V.Type = 1 AND LTRIM(RTRIM(Pieds_V.CP_Envoye)) < '7' " +
                     "      AND LEN(RTRIM(LTRIM(Pieds_V.CP_Type))) = 3" +
                     " AND LEN(RTRIM(LTRIM(Pieds_v.CP_Chassis))) = 17 AND RTRIM(LTRIM(Pieds_v.CP_Km)) <> ''" +
-                    "       AND (Pieds_V.Tot_TTC_FB >= " + montant_max.ToString() + ")" +
+                    "       AND (Pieds_V.Tot_TTC_FB >= " + montant_min.ToString() + ")" +
                     "  ORDER BY Pieds_V.Journal, Pieds_V.Piece";
             }
             oCommand = new SqlCommand(reqsql, oConn.Connection);
