@@ -350,19 +350,19 @@ namespace MercatorCarpass
         private void buttonOk_Click(object sender, EventArgs e)
         {
             string reqsql;
-            string s;
+            string chassis;
 
             if (action == "VERIF")
             {
                 foreach (DataRow dtrow in dtable.Rows)
                 {
-                    s = dtrow["numchassis"].ToString().Trim();
+                    chassis = dtrow["numchassis"].ToString().Trim();
                     // A chassis read from a scanner can come with a leading "%" and run past 17
                     // characters. This keeps the 17 characters after that prefix; for example, "%"
                     // followed by 19 characters becomes characters 2 to 18.
-                    if((s.Length > 17) && (s.Substring(0, 1) == "%"))
+                    if((chassis.Length > 17) && (chassis.Substring(0, 1) == "%"))
                     {
-                        s = s.Substring(1, 17);
+                        chassis = chassis.Substring(1, 17);
                     }
                     reqsql = "update pieds_v set cp_km = @km,";
                     reqsql = reqsql +  " cp_type = @type,";
@@ -376,7 +376,7 @@ namespace MercatorCarpass
                     oCommand = new SqlCommand(reqsql, oConn.Connection);
                     oCommand.Parameters.AddWithValue("@km", dtrow["km"].ToString());
                     oCommand.Parameters.AddWithValue("@type", dtrow["type"].ToString());
-                    oCommand.Parameters.AddWithValue("@chassis", s);
+                    oCommand.Parameters.AddWithValue("@chassis", chassis);
                     oCommand.Parameters.AddWithValue("@id", dtrow["id"].ToString());
                     oCommand.Parameters.AddWithValue("@journal", dtrow["journal"].ToString());
                     oCommand.Parameters.AddWithValue("@piece", dtrow["piece"].ToString());
